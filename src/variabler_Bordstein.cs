@@ -53,8 +53,7 @@ namespace Subassembly
 
       bool shouldCompile = false;
       // Compile when the library is missing, or when the template is newer than it. If the library
-      // exists but the template does not, the constructor returns before loading, so the method
-      // fields stay null and every forwarding call throws.
+      // exists but the template does not, the library is loaded as it is.
       if (!_System.IO.File.Exists(dllFile))
         shouldCompile = true;
       else
@@ -66,8 +65,6 @@ namespace Subassembly
           if (dllFileTime < templateFileTime)
             shouldCompile = true;
         }
-        else
-          return;
       }
 
       if (shouldCompile)
@@ -133,7 +130,10 @@ namespace Subassembly
         {
           // Thrown out of the static constructor, so the type becomes unusable for the rest of the
           // process.
-          throw new _ApplicationException("Failed to compile assembly from source!" + compileResults.Errors.ToString());
+          string errors = "";
+          foreach (_CodeDom_Compiler_CompilerError error in compileResults.Errors)
+            errors += _System.Environment.NewLine + error.ToString();
+          throw new _ApplicationException("Failed to compile assembly from source!" + errors);
         }
       }
     }

@@ -63,6 +63,9 @@ public class ProxyLoaderTests : IDisposable
     File.WriteAllText(template, File.ReadAllText(template).Replace("%Version_Proxy%", "%Version_Proxy% changed"));
     File.SetLastWriteTime(template, compiled.AddMinutes(1));
     Assert.Contains("Draw 607afc54c60d4d059c8013e729c25e7d 12.0.588.0 changed", Run(true, "Draw"));
+
+    File.Delete(template);
+    Assert.Contains("Draw 607afc54c60d4d059c8013e729c25e7d 12.0.588.0 changed", Run(true, "Draw"));
   }
 
   [Fact]
@@ -70,7 +73,9 @@ public class ProxyLoaderTests : IDisposable
   {
     File.WriteAllText(template, "not C#");
 
-    Assert.Contains("Failed to compile assembly from source!", Run(false, "Draw"));
+    string output = Run(false, "Draw");
+    Assert.Contains("Failed to compile assembly from source!", output);
+    Assert.Matches("error CS[0-9]+", output);
     Assert.False(File.Exists(dll));
   }
 }
