@@ -43,10 +43,10 @@ public class ProxyLoaderTests : IDisposable
   [Fact]
   public void FirstUseCompilesTheTemplateAndForwardsEachCall()
   {
-    string output = Run(true, "GetLogicalNames", "GetInputParameters", "GetOutputParameters", "Draw");
+    string[] methods = { "GetLogicalNames", "GetInputParameters", "GetOutputParameters", "Draw" };
+    string output = Run(true, methods);
 
-    string[] expected = { "GetLogicalNames", "GetInputParameters", "GetOutputParameters", "Draw" };
-    Assert.Equal(Array.ConvertAll(expected, m => "variabler_Bordstein." + m + " 607afc54c60d4d059c8013e729c25e7d 12.0.588.0"),
+    Assert.Equal(Array.ConvertAll(methods, m => "variabler_Bordstein." + m + " 607afc54c60d4d059c8013e729c25e7d 12.0.588.0"),
       output.Trim().Split('\n'));
     Assert.True(File.Exists(dll));
   }
