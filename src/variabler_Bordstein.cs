@@ -107,12 +107,12 @@ namespace Subassembly
         _GetInputParametersMethod = type.GetMethod("GetInputParameters");
         _GetOutputParametersMethod = type.GetMethod("GetOutputParameters");
 
-        // Create the instance last, so a failure above leaves the proxy null and the calls below
-        // throw.
         _subassemblyProxy = _Activator.CreateInstance(type); // instantiate our proxy type
       }
-      catch (_Exception)
+      catch (_Exception e)
       {
+        // Thrown out of the static constructor with the real cause inside, like a failed compile.
+        throw new _ApplicationException("Failed to load proxy from " + dllFile, e);
       }
     }
 

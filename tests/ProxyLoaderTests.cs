@@ -77,5 +77,10 @@ public class ProxyLoaderTests : IDisposable
     Assert.Contains("Failed to compile assembly from source!", output);
     Assert.Matches("error CS[0-9]+", output);
     Assert.False(File.Exists(dll));
+
+    File.WriteAllText(template, "namespace Other { public class variabler_Bordstein { } }");
+    output = Run(false, "Draw");
+    Assert.Contains("Failed to load proxy from " + dll, output);
+    Assert.Contains("TypeLoadException", output);
   }
 }
