@@ -5,7 +5,6 @@ namespace Subassembly
   using _Char = System.Char;
   
   using _Array = System.Array;
-  using _Character = System.Char;
   using _Activator = System.Activator;
   
   using _MethodInfo = System.Reflection.MethodInfo;
